@@ -3,7 +3,7 @@ using Nebula;
 using Nebula.CDNSYS;
 using Xunit;
 
-namespace Program.Tests
+namespace Tests
 {
     public class NebulaTests
     {

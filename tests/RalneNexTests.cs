@@ -7,7 +7,7 @@ using System.Text;
 using RalneNex;
 using Xunit;
 
-namespace Program.Tests
+namespace Tests
 {
     public class RalneNexTests : IDisposable
     {

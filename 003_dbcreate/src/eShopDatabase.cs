@@ -90,7 +90,6 @@ namespace dbcreate
 
             sqlScript = new StringWriter();
 
-            // These options are configured here but are not read by any method in this class.
             scriptOptions = new ScriptingOptions();
 
             scriptOptions.DriAll = true;
@@ -302,10 +301,10 @@ namespace dbcreate
             string backupDst = @"F:\Backup";
 
             // These are the logical file names passed to RelocateFile. The restore needs them to
-            // match the logical names stored in the backup.
-            string databaseFileName = dstDatabaseName;
+            // match the logical names stored in the backup, which are the source database's.
+            string databaseFileName = database.Name;
 
-            string databaseLogFileName = dstDatabaseName + "_log";
+            string databaseLogFileName = database.Name + "_log";
 
             Restore(Backup(backupDst), dstDatabaseName, database.PrimaryFilePath, databaseFileName, databaseLogFileName);
 
@@ -365,7 +364,9 @@ namespace dbcreate
 
                 restore.Action = RestoreActionType.Database;
 
-                restore.Database = database.Name;
+                restore.Database = dstDatabaseName;
+
+                restore.Devices.Add(new BackupDeviceItem(BackupFilePath, DeviceType.File));
 
                 Database db = server.Databases[dstDatabaseName];
 
@@ -747,6 +748,8 @@ namespace dbcreate
                 UpdateTriggers(table, xnTable.SelectSingleNode("triggers"));
 
                 UpdateIndexes(table, xnTable.SelectSingleNode("indexes"));
+
+                ToSqlScript(table.Script(scriptOptions));
 
                 // The key must match name and schema exactly as stored, otherwise the table would
                 // stay in the drop list.
