@@ -23,10 +23,7 @@ namespace Microsoft.SqlServer.Management.Smo
     {
         public ObjectPermissionSet(ObjectPermission permission)
         {
-            Permission = permission;
         }
-
-        internal ObjectPermission Permission { get; private set; }
     }
 
     [Serializable]
@@ -148,14 +145,15 @@ namespace Microsoft.SqlServer.Management.Smo
         }
     }
 
+    /// <summary>
+    /// A procedure or function, kept as the header and body texts it was created with.
+    /// </summary>
     [Serializable]
-    public class StoredProcedure : SchemaObject
+    public abstract class ScriptedObject : SchemaObject
     {
-        private readonly Database parent;
+        protected readonly Database parent;
 
-        internal readonly StringCollection ExecuteGrantees = new StringCollection();
-
-        public StoredProcedure(Database database, string name, string schema)
+        protected ScriptedObject(Database database, string name, string schema)
             : base(name, schema)
         {
             parent = database;
@@ -164,6 +162,17 @@ namespace Microsoft.SqlServer.Management.Smo
         public string TextHeader { get; set; }
 
         public string TextBody { get; set; }
+    }
+
+    [Serializable]
+    public class StoredProcedure : ScriptedObject
+    {
+        internal readonly StringCollection ExecuteGrantees = new StringCollection();
+
+        public StoredProcedure(Database database, string name, string schema)
+            : base(database, name, schema)
+        {
+        }
 
         internal override SmoCollection Siblings
         {
@@ -177,19 +186,12 @@ namespace Microsoft.SqlServer.Management.Smo
     }
 
     [Serializable]
-    public class UserDefinedFunction : SchemaObject
+    public class UserDefinedFunction : ScriptedObject
     {
-        private readonly Database parent;
-
         public UserDefinedFunction(Database database, string name, string schema)
-            : base(name, schema)
+            : base(database, name, schema)
         {
-            parent = database;
         }
-
-        public string TextHeader { get; set; }
-
-        public string TextBody { get; set; }
 
         internal override SmoCollection Siblings
         {
