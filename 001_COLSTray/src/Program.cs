@@ -64,6 +64,8 @@ namespace COLSTray
                 exitItem
             });
             ni.ContextMenuStrip = ctxMenu;
+            // The polling thread changes the tray through the strip's Invoke, which needs its window.
+            IntPtr ctxMenuHandle = ctxMenu.Handle;
 
             th = new Thread(threadMain);
             th.Start();
@@ -114,7 +116,8 @@ namespace COLSTray
         /// <summary>
         /// Polls the service every 500 ms and maps its status to an icon, a tooltip and the enabled
         /// state of the start and stop items. A new ServiceController is created on every pass, so
-        /// each status read is fresh.
+        /// each status read is fresh. The status is read here, but the tray is changed on the UI
+        /// thread, which owns it.
         /// </summary>
         private static void threadMain() {
             while (true) {
@@ -129,6 +132,7 @@ namespace COLSTray
 				catch {
 				}
 
+                ni.ContextMenuStrip.Invoke((MethodInvoker)delegate {
                 switch (status)
                 {
                     case ServiceControllerStatus.Running:
@@ -158,6 +162,7 @@ namespace COLSTray
 						stopServiceItem.Enabled = false;
                         break;
                 }
+                });
 
 				Thread.Sleep(500);
             }
