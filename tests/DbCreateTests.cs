@@ -173,5 +173,37 @@ namespace Tests
             Assert.Contains("CREATE TABLE [shop].[Product](", File.ReadAllText(script));
             Assert.Contains("CREATE INDEX [IX_Product_Name] ON [shop].[Product] ([Name] ASC)", File.ReadAllText(script));
         }
+
+        [Fact]
+        public void LoadDictionarySendsARowABatchAndSkipsARowWithoutItsColumn()
+        {
+            SqlServerTds.Server tds = new SqlServerTds.Server(0);
+            tds.Start();
+            try
+            {
+                eShopDatabase db = new eShopDatabase("ACME", "1234", "Acme shop", "127.0.0.1," + tds.Port, "Dict", "sa", "secret");
+                db.Create("<database><schemas><schema name=\"dict\" /></schemas><tables><table name=\"Unit\" schema=\"dict\"><columns>"
+                    + "<column name=\"Unit_Code\" type=\"nvarchar\" length=\"10\" /><column name=\"Unit_Rate\" type=\"decimal\" precision=\"18\" scale=\"2\" />"
+                    + "</columns></table></tables></database>");
+
+                db.LoadDictionary("<dictionary><dict.Unit><Unit Code=\"kg\" Rate=\"1.50\" /><Unit Code=\"m\" Weight=\"2\" /><Unit Code=\"O'k\" Rate=\"2\" /></dict.Unit>"
+                    + "<dict.Unit Identity=\"on\"><Unit Code=\"l\" /></dict.Unit></dictionary>");
+
+                Assert.Equal(new[]
+                {
+                    "DECLARE @xml xml SET @xml = '<Unit Code=\"kg\" Rate=\"1.50\" />'\nINSERT INTO dict.Unit (Unit_Code,Unit_Rate) SELECT Node.Attribute.value('@Code', 'NVARCHAR(10)')\n"
+                        + ",Node.Attribute.value('@Rate', 'DECIMAL(18,2)')\n FROM @xml.nodes('Unit') AS Node(Attribute)\n",
+                    "DECLARE @xml xml SET @xml = '<Unit Code=\"O&apos;k\" Rate=\"2\" />'\nINSERT INTO dict.Unit (Unit_Code,Unit_Rate) SELECT Node.Attribute.value('@Code', 'NVARCHAR(10)')\n"
+                        + ",Node.Attribute.value('@Rate', 'DECIMAL(18,2)')\n FROM @xml.nodes('Unit') AS Node(Attribute)\n",
+                    "DECLARE @xml xml SET @xml = '<Unit Code=\"l\" />'\nSET IDENTITY_INSERT dict.Unit ON INSERT INTO dict.Unit (Unit_Code) SELECT Node.Attribute.value('@Code', 'NVARCHAR(10)')\n"
+                        + " FROM @xml.nodes('Unit') AS Node(Attribute) SET IDENTITY_INSERT dict.Unit OFF\n"
+                }, tds.Batches);
+                Assert.Matches("<Unit Code=\"m\" Weight=\"2\" /> : \\S+\\s+The given key", db.Log.ToString());
+            }
+            finally
+            {
+                tds.Stop();
+            }
+        }
     }
 }
