@@ -151,7 +151,7 @@ namespace SqlServerTds
       int length = BitConverter.ToUInt16(login, 70);
       string database = length == 0 ? "master" : Encoding.Unicode.GetString(login, BitConverter.ToUInt16(login, 68), length * 2);
       MemoryStream tokens = new MemoryStream();
-      BinaryWriter writer = new BinaryWriter(tokens, Encoding.Unicode);
+      BinaryWriter writer = new BinaryWriter(tokens);
       byte[] program = Encoding.Unicode.GetBytes("SqlServerTds");
       writer.Write((byte)0xAD);
       writer.Write((ushort)(1 + 4 + 1 + program.Length + 4));
