@@ -113,7 +113,8 @@ namespace Tests
             int categoryStart = schema.IndexOf("<table name=\"Category\"");
             schema = schema.Remove(categoryStart, schema.IndexOf("<table name=\"Product\"") - categoryStart)
                 .Replace("length=\"200\"", "length=\"250\"")
-                .Replace("<column name=\"Description\"", "<column name=\"Stock\" type=\"int\" />\n<column name=\"Description\"");
+                .Replace("\"PK_Product\"", "\"PK_Product_Id\"")
+                .Replace("<column name=\"Description\"", "<column name=\"Stock\" type=\"int\" />\n<column name=\"Code\" type=\"char\" length=\"3\" />\n<column name=\"Description\"");
             schema = schema.Remove(schema.IndexOf("<foreignkeys>"), schema.IndexOf("</foreignkeys>") + 14 - schema.IndexOf("<foreignkeys>"));
 
             db.Update(schema);
@@ -124,7 +125,9 @@ namespace Tests
             Assert.Equal(0, product.ForeignKeys.Count);
             Assert.Equal(250, product.Columns["Name"].DataType.MaximumLength);
             Assert.Equal("0", product.Columns["Stock"].DefaultConstraint.Text);
-            Assert.NotNull(product.Indexes["IX_Product_Name"]);
+            Assert.Equal(SqlDataType.Char, product.Columns["Code"].DataType.SqlDataType);
+            Assert.Equal(new[] { "PK_Product_Id", "IX_Product_Name" }, product.Indexes.Select(i => i.Name));
+            Assert.Contains("Altering column: Name - Done", db.Log.ToString());
             Assert.Contains("Dropping table: Category - Done", db.Log.ToString());
         }
 
@@ -146,6 +149,18 @@ namespace Tests
             Assert.NotNull(copy.Tables["Category", "shop"]);
             copy.Tables["Product", "shop"].Drop();
             Assert.NotNull(Catalogue("clone", db.Name).Tables["Product", "shop"]);
+
+            db.Drop();
+            Assert.ThrowsAny<Exception>(() => db.Clone("ShopCopy2"));
+            Assert.Null(Catalogue("clone", "ShopCopy2"));
+        }
+
+        [Fact]
+        public void FailedRegistrationThrowsBeforeAnyShopDatabaseIsMade()
+        {
+            Catalogue("unregistered", "CDNeSklep_Konfiguracja").Drop();
+            Assert.ThrowsAny<Exception>(() => new eShopDatabase("ACME", "1234", "Acme shop", "unregistered", "Shop"));
+            Assert.ThrowsAny<Exception>(() => new eShopDatabase("ACME", "1234", "Acme shop", "unregistered", "Shop", "sa", "secret"));
         }
 
         [Fact]
@@ -182,6 +197,7 @@ namespace Tests
             try
             {
                 eShopDatabase db = new eShopDatabase("ACME", "1234", "Acme shop", "127.0.0.1," + tds.Port, "Dict", "sa", "secret");
+                Assert.Equal(db.Name, new System.Data.SqlClient.SqlConnectionStringBuilder(db.ConnectionString).InitialCatalog);
                 db.Create("<database><schemas><schema name=\"dict\" /></schemas><tables><table name=\"Unit\" schema=\"dict\"><columns>"
                     + "<column name=\"Unit_Code\" type=\"nvarchar\" length=\"10\" /><column name=\"Unit_Rate\" type=\"decimal\" precision=\"18\" scale=\"2\" />"
                     + "</columns></table></tables></database>");

@@ -78,11 +78,13 @@ namespace dbcreate
             this.serverName = serverName;
 
             // The shop database name is the given base name plus "_" plus the id returned at
-            // registration, for example "Shop" and id 12 give "Shop_12". If registration failed,
-            // databaseID is null and the name ends in "_".
+            // registration, for example "Shop" and id 12 give "Shop_12".
             this.databaseName = databaseName + "_" + databaseID;
 
             server = new Server(new Microsoft.SqlServer.Management.Common.ServerConnection(new SqlConnection(connStringBuilder.ConnectionString)));
+
+            // Set only after the server connection, which must open before the shop database exists.
+            connStringBuilder.InitialCatalog = this.databaseName;
 
             // This is null when the shop database does not exist yet. Create() relies on that to
             // decide whether to create it.
@@ -126,8 +128,8 @@ namespace dbcreate
 
             connStringBuilder.DataSource = this.serverName;
 
-            // Unlike the other constructor, this one sets the initial catalog, so ConnectionString
-            // opens the shop database directly.
+            // As in the other constructor, the initial catalog makes ConnectionString open the shop
+            // database directly.
             connStringBuilder.InitialCatalog = this.databaseName;
 
             connStringBuilder.IntegratedSecurity = true;
@@ -193,8 +195,8 @@ namespace dbcreate
 
         /// <summary>
         /// Calls the registration procedure in the configuration database over Windows
-        /// authentication and stores the returned id in databaseID. Errors are only logged, and
-        /// databaseID keeps its previous value.
+        /// authentication and stores the returned id in databaseID. Errors are logged and rethrown,
+        /// so no shop database is made without an id.
         /// </summary>
         public  void DodajSklep(string akronim, string pin, string nazwa, string nazwaSerwera)
         {
@@ -241,6 +243,7 @@ namespace dbcreate
             catch (Exception ex)
             {
                 ToLog("Error while executing SQL script " + ex.Message + " Details: " + (ex.InnerException != null ? ex.InnerException.Message : ""));
+                throw;
             }
         }
 
@@ -288,6 +291,7 @@ namespace dbcreate
             catch (Exception ex)
             {
                 ToLog("Error while executing SQL script " + ex.Message + " Details: " + (ex.InnerException != null ? ex.InnerException.Message : ""));
+                throw;
             }
         }
 
@@ -338,14 +342,14 @@ namespace dbcreate
 
                 backup.Incremental = false;
 
-                // Any exception is swallowed and the path is returned anyway, so Restore always
-                // receives a path whether or not the backup succeeded.
                 backup.LogTruncation = BackupTruncateLogType.Truncate;
 
                 backup.SqlBackup(server);
             }
             catch (Exception)
             {
+                // A failed backup must not let Restore run on a missing or stale file.
+                throw;
             }
             return destinationPath;
         }
@@ -794,6 +798,10 @@ namespace dbcreate
                     return SqlDataType.NVarChar;
                 case "nchar":
                     return SqlDataType.NChar;
+                case "char":
+                    return SqlDataType.Char;
+                case "binary":
+                    return SqlDataType.Binary;
                 case "ntext":
                     return SqlDataType.NText;
                 case "text":
@@ -925,15 +933,18 @@ namespace dbcreate
                             column.Nullable = nullable;
 
                             // A column that appears in an index cannot be altered, so those
-                            // indexes are dropped. UpdateIndexes then recreates the ones listed in
-                            // the XML.
+                            // indexes are dropped, after the loop over the collection they leave.
+                            // UpdateIndexes then recreates the ones listed in the XML.
+                            StringCollection indexesToDrop = new StringCollection();
                             foreach (Index index in table.Indexes)
                             {
                                 if (index.IndexedColumns[columnName] != null)
                                 {
-                                    DropIndex(table, index.Name);
+                                    indexesToDrop.Add(index.Name);
                                 }
                             }
+                            foreach (string indexName in indexesToDrop)
+                                DropIndex(table, indexName);
 
                             if (column.State == SqlSmoState.Existing)
                                 column.Alter();
@@ -1193,6 +1204,8 @@ namespace dbcreate
                                             ToLog("Dropping index: " + dbIndexToDrop.Name + " - Failed : " + ex.Message);
                                         }
                                         dbIndexes.Remove(dbIndexToDrop.Name);
+                                        // There is only one, and the drop changed the collection.
+                                        break;
                                     }
                                 }
                             }

@@ -31,9 +31,12 @@ namespace Microsoft.SqlServer.Management.Smo
     {
         /// <summary>
         /// Numeric types carry SQL Server's default precision (int 10, decimal 18, ...); others 0.
+        /// None names no type and throws.
         /// </summary>
         public DataType(SqlDataType sqlDataType)
         {
+            if (sqlDataType == SqlDataType.None)
+                throw new ArgumentException("No data type is named by None.", "sqlDataType");
             SqlDataType = sqlDataType;
             switch (sqlDataType)
             {
@@ -249,7 +252,7 @@ namespace Microsoft.SqlServer.Management.Smo
         /// </summary>
         public override void Alter()
         {
-            foreach (ForeignKey foreignKey in ForeignKeys.Where(k => k.State == SqlSmoState.ToBeDropped))
+            foreach (ForeignKey foreignKey in ForeignKeys.Where(k => k.State == SqlSmoState.ToBeDropped).ToList())
                 foreignKey.Drop();
         }
 

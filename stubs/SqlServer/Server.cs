@@ -87,7 +87,7 @@ namespace Microsoft.SqlServer.Management.Smo
     }
 
     /// <summary>
-    /// Enumerates a copy of its items, so the caller may drop from it while enumerating.
+    /// Enumerates its items as they stand, so dropping from it while enumerating throws, as in SMO.
     /// </summary>
     [Serializable]
     public class SmoCollection<T> : SmoCollection, IEnumerable<T> where T : SmoObject
@@ -109,7 +109,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public IEnumerator<T> GetEnumerator()
         {
-            return Items.Cast<T>().ToList().GetEnumerator();
+            return Items.Cast<T>().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
