@@ -16,6 +16,10 @@ namespace Tests
             byte[] packed = Cdnsys.compress(Text);
             Assert.True(packed.Length < Text.Length);
             Assert.Equal(Text, Cdnsys.uncompress(packed, Text.Length));
+
+            byte[] noise = new byte[4 << 20];
+            new System.Random(1).NextBytes(noise);
+            Assert.Equal(noise, Cdnsys.uncompress(Cdnsys.compress(noise), noise.Length));
         }
 
         [Fact]

@@ -20,11 +20,12 @@ namespace Nebula.CDNSYS
 
         public static byte[] compress(byte[] data)
         {
-            // Leaves 1024 bytes of slack above the input so data that does not shrink still fits.
-            byte[] compressbyte = new byte[data.Length + 1024];
+            // Leaves 0.1% and 1024 bytes of slack above the input, more than zlib needs, so data
+            // that does not shrink still fits.
+            byte[] compressbyte = new byte[data.Length + data.Length / 1000 + 1024];
             Int32 fbs = compressbyte.Length;
             Zlib.ZLibError result = Zlib.Compress(compressbyte, ref fbs, data, data.Length);
-            // Trims the buffer to the written length, for example 10,024 down to 3,100.
+            // Trims the buffer to the written length, for example 11,034 down to 3,100.
             Array.Resize(ref compressbyte, fbs);
             if (result == Zlib.ZLibError.Z_OK) return compressbyte;
             else return new byte[0];
