@@ -89,7 +89,7 @@ namespace Tests
                 Then(() => Service("Running")),
                 Shows("Usługa jest uruchomiona", false, true),
                 Then(() => Service("StartPending")),
-                Shows("Uruchamianie usługi...", true, false),
+                Shows("Uruchamianie usługi...", false, false),
                 Then(() => Service("Stopped")),
                 Shows("Usługa jest zatrzymana", true, false),
                 Then(() => Service("Paused"))));
@@ -112,11 +112,10 @@ namespace Tests
         [Fact]
         public void StartOrStopThatFailsShowsAMessageBox()
         {
-            Service("StartPending");
-            Assert.Equal(5, RunTray(
-                Shows("Uruchamianie usługi...", true, false),
-                Then(() => Field<ToolStripMenuItem>("startServiceItem").PerformClick()),
-                Then(() => Service("Running")),
+            Service("Stopped");
+            Assert.Equal(4, RunTray(
+                Shows("Usługa jest zatrzymana", true, false),
+                Then(() => { Service("Running"); Field<ToolStripMenuItem>("startServiceItem").PerformClick(); }),
                 Shows("Usługa jest uruchomiona", false, true),
                 Then(() => { Service(null); Field<ToolStripMenuItem>("stopServiceItem").PerformClick(); })));
             Assert.Equal(2, messageBoxes);

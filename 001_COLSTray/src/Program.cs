@@ -95,8 +95,8 @@ namespace COLSTray
 
 		private static void startServiceItem_Click(Object sender, EventArgs e) {
 			try {
-				ServiceController svc = new ServiceController("COLSService");
-				svc.Start();
+				using (ServiceController svc = new ServiceController("COLSService"))
+					svc.Start();
 			}
 			catch {
 				MessageBox.Show("Wystąpił błąd podczas uruchamiania usługi.", "COLSTray");
@@ -105,8 +105,8 @@ namespace COLSTray
 
 		private static void stopServiceItem_Click(Object sender, EventArgs e) {
 			try {
-				ServiceController svc = new ServiceController("COLSService");
-				svc.Stop();
+				using (ServiceController svc = new ServiceController("COLSService"))
+					svc.Stop();
 			}
 			catch {
 				MessageBox.Show("Wystąpił błąd podczas zatrzymywania usługi.", "COLSTray");
@@ -115,9 +115,9 @@ namespace COLSTray
 
         /// <summary>
         /// Polls the service every 500 ms and maps its status to an icon, a tooltip and the enabled
-        /// state of the start and stop items. A new ServiceController is created on every pass, so
-        /// each status read is fresh. The status is read here, but the tray is changed on the UI
-        /// thread, which owns it.
+        /// state of the start and stop items. A new ServiceController is created, and released, on
+        /// every pass, so each status read is fresh. The status is read here, but the tray is changed
+        /// on the UI thread, which owns it.
         /// </summary>
         private static void threadMain() {
             while (true) {
@@ -131,8 +131,11 @@ namespace COLSTray
 				}
 				catch {
 				}
+				svc.Dispose();
 
                 ni.ContextMenuStrip.Invoke((MethodInvoker)delegate {
+                // Each pass loads a new icon, so the one it replaces is released.
+                Icon oldIcon = ni.Icon;
                 switch (status)
                 {
                     case ServiceControllerStatus.Running:
@@ -150,7 +153,7 @@ namespace COLSTray
                     case ServiceControllerStatus.StartPending:
 						ni.Icon = new Icon(Path.Combine(basePath, "Starting.ico"));
 						ni.Text = "Uruchamianie usługi...";
-						startServiceItem.Enabled = true;
+						startServiceItem.Enabled = false;
 						stopServiceItem.Enabled = false;
                         break;
                     // Paused, stop-pending and failed reads all end up here, with both start and
@@ -162,6 +165,7 @@ namespace COLSTray
 						stopServiceItem.Enabled = false;
                         break;
                 }
+                oldIcon.Dispose();
                 });
 
 				Thread.Sleep(500);

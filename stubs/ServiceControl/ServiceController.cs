@@ -17,7 +17,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string stateFile;
 
@@ -47,6 +47,11 @@ namespace System.ServiceProcess
         public void Stop()
         {
             Change(ServiceControllerStatus.Running, ServiceControllerStatus.Stopped, "stop");
+        }
+
+        // A status file holds no handle, so there is nothing to release.
+        public void Dispose()
+        {
         }
 
         private void Change(ServiceControllerStatus from, ServiceControllerStatus to, string action)
