@@ -48,11 +48,10 @@ namespace RalneNex
         CheckForErrors(response);
         using (Stream responseStream = response.GetResponseStream())
         {
-          // Sizes the buffer from Content-Length, so this needs the header to be present and a
-          // single Read to return the whole body.
-          byte[] responseData = new byte[response.ContentLength];
-          responseStream.Read(responseData, 0, responseData.Length);
-          resultShopId = int.Parse(Encoding.ASCII.GetString(responseData));
+          // Reads to the end, as the body may come chunked with no Content-Length, or in several reads.
+          MemoryStream responseData = new MemoryStream();
+          responseStream.CopyTo(responseData);
+          resultShopId = int.Parse(Encoding.ASCII.GetString(responseData.ToArray()));
         }
         response.Close();
       }
