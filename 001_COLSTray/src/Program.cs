@@ -115,9 +115,9 @@ namespace COLSTray
 
         /// <summary>
         /// Polls the service every 500 ms and maps its status to an icon, a tooltip and the enabled
-        /// state of the start and stop items. A new ServiceController is created, and released, on
-        /// every pass, so each status read is fresh. The status is read here, but the tray is changed
-        /// on the UI thread, which owns it.
+        /// state of the start and stop items. A new ServiceController is created, and released,
+        /// on every pass, so each status read is fresh. The status is read here, but the tray is
+        /// changed on the UI thread, which owns it.
         /// </summary>
         private static void threadMain() {
             while (true) {

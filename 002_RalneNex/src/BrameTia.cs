@@ -48,7 +48,8 @@ namespace RalneNex
         CheckForErrors(response);
         using (Stream responseStream = response.GetResponseStream())
         {
-          // Reads to the end, as the body may come chunked with no Content-Length, or in several reads.
+          // Reads to the end, as the body may come chunked with no Content-Length, or in several
+          // reads.
           MemoryStream responseData = new MemoryStream();
           responseStream.CopyTo(responseData);
           resultShopId = int.Parse(Encoding.ASCII.GetString(responseData.ToArray()));

@@ -83,7 +83,8 @@ namespace dbcreate
 
             server = new Server(new Microsoft.SqlServer.Management.Common.ServerConnection(new SqlConnection(connStringBuilder.ConnectionString)));
 
-            // Set only after the server connection, which must open before the shop database exists.
+            // Set only after the server connection, which must open before the shop database
+            // exists.
             connStringBuilder.InitialCatalog = this.databaseName;
 
             // This is null when the shop database does not exist yet. Create() relies on that to
